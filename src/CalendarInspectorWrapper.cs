@@ -54,6 +54,45 @@ namespace OutlookAddIn2010
         private bool bodyUpdateInProgress = false;
         private bool inspectorClosed = false;
 
+        public CalendarInspectorWrapper(Outlook.Inspector inspector)
+        {
+            this.inspector = inspector;
+            appointmentItem = inspector.CurrentItem as Outlook.AppointmentItem;
+            bodyUpdateTimer = new Timer { Interval = 500 };
+            bodyUpdateTimer.Tick += BodyUpdateTimer_Tick;
+            appointmentItem.BeforeDelete += AppointmentItem_BeforeDelete;
+            appointmentItem.Write += AppointmentItem_Write;
+            appointmentItem.PropertyChange += AppointmentItem_PropertyChange;
+            ((Outlook.InspectorEvents_10_Event)inspector).Activate += CalendarInspectorWrapper_Activate;
+            inspector.Deactivate += CalendarInspectorWrapper_Deactivate;
+            ((Outlook.InspectorEvents_10_Event)inspector).Close += CalendarInspector_Close;
+        }
+
+        private void CalendarInspector_Close()
+        {
+            inspectorClosed = true;
+            bodyUpdateTimer.Stop();
+            bodyUpdateTimer.Dispose();
+            appointmentItem.BeforeDelete -= AppointmentItem_BeforeDelete;
+            appointmentItem.Write -= AppointmentItem_Write;
+            appointmentItem.PropertyChange -= AppointmentItem_PropertyChange;
+            ((Outlook.InspectorEvents_10_Event)inspector).Activate -= CalendarInspectorWrapper_Activate;
+            inspector.Deactivate -= CalendarInspectorWrapper_Deactivate;
+            ((Outlook.InspectorEvents_10_Event)inspector).Close -= CalendarInspector_Close;
+            RaiseClose();
+        }
+
+        /// <summary>
+        /// Writes the join link of an inserted bubble into the invitation, or takes it out when no
+        /// bubble is inserted. The link goes into the body (the fallback path): the inspector's
+        /// rich editor is not reached by this code, whether or not the fallback is forced.
+        /// </summary>
+        private void UpdateInvitation(AppointmentInfo appointmentInfo)
+        {
+            log.DebugFormat("[UpdateInvitation] forceBodyFallback:[{0}] {1}", forceBodyFallback, appointmentInfo);
+            UpdateInvitationFallback(!appointmentInfo.isBubbleInserted);
+        }
+
         private void ConfirmDeleteBubble(Outlook.AppointmentItem appointmentItem)
         {
             log.Debug("[ConfirmDeleteBubble]");

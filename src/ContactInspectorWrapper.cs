@@ -30,6 +30,25 @@ namespace OutlookAddIn2010
         /// <summary>
         /// Any property change on the contact, whatever its name, rebuilds the whole ribbon group.
         /// </summary>
+        public ContactInspectorWrapper(Microsoft.Office.Interop.Outlook.Inspector inspector)
+        {
+            this.inspector = inspector;
+            contactItem = inspector.CurrentItem as ContactItem;
+            contactItem.PropertyChange += ContactItem_PropertyChange;
+            ((InspectorEvents_10_Event)inspector).Activate += ContactInspectorWrapper_Activate;
+            inspector.Deactivate += ContactInspectorWrapper_Deactivate;
+            ((InspectorEvents_10_Event)inspector).Close += ContactInspector_Close;
+        }
+
+        private void ContactInspector_Close()
+        {
+            contactItem.PropertyChange -= ContactItem_PropertyChange;
+            ((InspectorEvents_10_Event)inspector).Activate -= ContactInspectorWrapper_Activate;
+            inspector.Deactivate -= ContactInspectorWrapper_Deactivate;
+            ((InspectorEvents_10_Event)inspector).Close -= ContactInspector_Close;
+            RaiseClose();
+        }
+
         private void ContactItem_PropertyChange(string Name)
         {
             UpdateContactInspectorRibbon();
@@ -74,7 +93,7 @@ namespace OutlookAddIn2010
 
                 smtpAddress = ToolboxOutlook.GetSMTPEmailAddress(smtpAddress);
 
-                ThisAddIn.inspectorPhonesAndUserContext.PhonesList = ToolboxOutlook.GetPhoneslistFromContact(contactItem);
+                ThisAddIn.inspectorPhonesAndUserContext.PhonesList = ToolboxOutlook.GetPhoneslistFromContact(contactItem, null);
                 // Button rules downstream expect a list, so a contact without phones gets an empty
                 // one instead of null.
                 if (ThisAddIn.inspectorPhonesAndUserContext.PhonesList == null)

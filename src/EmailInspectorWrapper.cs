@@ -22,6 +22,24 @@ namespace OutlookAddIn2010
         public event EventHandler<IdEventArgs> EmailInspectorInvalidateControl;
         #endregion
 
+        public EmailInspectorWrapper(Microsoft.Office.Interop.Outlook.Inspector inspector)
+        {
+            this.inspector = inspector;
+            ((Microsoft.Office.Interop.Outlook.InspectorEvents_10_Event)inspector).Activate += EmailInspector_Activate;
+            inspector.Deactivate += EmailInspector_Deactivate;
+            inspector.PageChange += EmailInspector_PageChange;
+            ((Microsoft.Office.Interop.Outlook.InspectorEvents_10_Event)inspector).Close += EmailInspector_Close;
+        }
+
+        private void EmailInspector_Close()
+        {
+            ((Microsoft.Office.Interop.Outlook.InspectorEvents_10_Event)inspector).Activate -= EmailInspector_Activate;
+            inspector.Deactivate -= EmailInspector_Deactivate;
+            inspector.PageChange -= EmailInspector_PageChange;
+            ((Microsoft.Office.Interop.Outlook.InspectorEvents_10_Event)inspector).Close -= EmailInspector_Close;
+            RaiseClose();
+        }
+
         ~EmailInspectorWrapper()
         {
         }
@@ -129,7 +147,7 @@ namespace OutlookAddIn2010
 
                 if (!bIsAReplyWindow)
                 {
-                    ThisAddIn.inspectorPhonesAndUserContext.PhonesList = ToolboxOutlook.GetPhoneslistFromEmail(mail);
+                    ThisAddIn.inspectorPhonesAndUserContext.PhonesList = ToolboxOutlook.GetPhoneslistFromEmail(mail, null);
                     ThisAddIn.inspectorPhonesAndUserContext.SmtpAddress = ToolboxOutlook.GetSMTPEmailAddress(mail);
 
                     String smtpAddress = ThisAddIn.inspectorPhonesAndUserContext.SmtpAddress;

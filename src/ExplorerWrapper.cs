@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Threading;
@@ -24,6 +25,28 @@ namespace OutlookAddIn2010
         public event EventHandler ExplorerClose;
         public event EventHandler<IdEventArgs> ExplorerInvalidateControl;
         #endregion
+
+        public Dictionary<string, ThisAddIn.Status> explorerButtons;
+        public ThisAddIn.PhonesAndUserContext phonesAndUserContext = new ThisAddIn.PhonesAndUserContext();
+
+        public ExplorerWrapper(Microsoft.Office.Interop.Outlook.Explorer explorer)
+        {
+            this.explorer = explorer;
+            explorerBackgroundWorker = new System.ComponentModel.BackgroundWorker { WorkerSupportsCancellation = true };
+            CreateExlorerButtonStatus();
+            explorer.SelectionChange += Explorer_SelectionChange;
+            ((Microsoft.Office.Interop.Outlook.ExplorerEvents_10_Event)explorer).Close += Explorer_Close;
+            log.Debug("[ExplorerWrapper] created");
+        }
+
+        private void Explorer_Close()
+        {
+            log.Debug("[Explorer_Close]");
+            explorer.SelectionChange -= Explorer_SelectionChange;
+            ((Microsoft.Office.Interop.Outlook.ExplorerEvents_10_Event)explorer).Close -= Explorer_Close;
+            timer?.Dispose();
+            ExplorerClose?.Invoke(this, EventArgs.Empty);
+        }
 
         /// <summary>
         /// The explorer starts from the default button set with only Connect shown and enabled.

@@ -408,9 +408,9 @@ namespace OutlookAddIn2010
                         // remainder, which goes back into _messageBuffer; an incomplete message
                         // leaves the loop and stays buffered until the next read appends more
                         // bytes.
-                        if (PipeMessage.IsValidMessage(message, _sessionID, out validMessage, out _messageBuffer))
+                        if (PipeMessage.IsValidMessage(message, _sessionID, ref validMessage, ref _messageBuffer))
                         {
-                            if (PipeMessage.IsActionResultOrEventMessage(validMessage, out action, out param))
+                            if (PipeMessage.IsActionResultOrEventMessage(validMessage, ref action, ref param))
                             {
                                 switch (action)
                                 {
@@ -418,7 +418,7 @@ namespace OutlookAddIn2010
                                         // ParsePermissions replaces the dictionary and domain list
                                         // instances, so callers holding results of GetPermissions
                                         // or GetDomainsList from before keep the old objects.
-                                        PipeMessage.ParsePermissions(param, out _mediaPermissions, out _withMediaPermissions, out _domainRestriction, out _domainsList, out _userRestriction);
+                                        PipeMessage.ParsePermissions(param, ref _mediaPermissions, ref _withMediaPermissions, ref _domainRestriction, ref _domainsList, ref _userRestriction);
                                         ThisAddIn.withMediaPermissions = _withMediaPermissions;
                                         log.DebugFormat("[PipeReadCallback] - PERMISSIONS - withMediaPermissions [{0}]", _withMediaPermissions);
                                         RaisePermissionsChanged();
@@ -567,14 +567,14 @@ namespace OutlookAddIn2010
                                         break;
                                 }
                             }
-                            else if (PipeMessage.IsConnectionResultMessage(validMessage, out isConnectedToServer))
+                            else if (PipeMessage.IsConnectionResultMessage(validMessage, ref isConnectedToServer))
                             {
                                 if (isConnectedToServer)
                                     log.Debug("[PipeReadCallback] - Correctly connected to server");
                                 else
                                     log.Debug("[PipeReadCallback] - WARNING - NOT correctly connected to server ...");
                             }
-                            else if (PipeMessage.IsSessionMessage(validMessage, out _sessionID, out _domainName))
+                            else if (PipeMessage.IsSessionMessage(validMessage, ref _sessionID, ref _domainName))
                             {
                                 log.DebugFormat("[PipeReadCallback] - SESSION MESSAGE - _domainName:[{0}]", _domainName);
                                 ThisAddIn.serverDomainName = _domainName;

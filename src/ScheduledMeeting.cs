@@ -157,14 +157,14 @@ namespace OutlookAddIn2010
             // jid and confEndpointId are written as is, while name, desc and users go through the
             // masking helpers.
             s += "\tjid:["+jid+"]\n";
-            s += "\tname:[" + ToolboxUtil.logFirstAndLastCaracter(name) + "]\n";
-            s += "\tdesc:[" + ToolboxUtil.logFirstAndLastCaracter(desc) + "]\n";
+            s += "\tname:[" + ToolboxUtil.LogFirstAndLastCharacter(name) + "]\n";
+            s += "\tdesc:[" + ToolboxUtil.LogFirstAndLastCharacter(desc) + "]\n";
             // Throws if conference is null.
             s += "\tconfEndpointId:[" + this.conference.confEndpointId + "]\n";            
             s += "\tstartDate:[" + conference.scheduledStartDate + "]\n";
             s += "\tendDate:[" + conference.scheduledEndDate + "]\n";
             s += "\tlastUpdate:[" + lastUpdate + "]\n";
-            s += "\tusers:[" + ToolboxUtil.logEmails(users) + "]\n";
+            s += "\tusers:[" + ToolboxUtil.LogEmails(users) + "]\n";
             return s;
         }
 

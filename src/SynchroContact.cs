@@ -256,6 +256,55 @@ namespace OutlookAddIn2010
         }
 
         /// <summary>
+        /// Walks a contacts folder and its sub-folders (but the avoided ones): each contact is sent
+        /// and watched for deletion, each folder's items for changes and each folder for new
+        /// sub-folders and deletion.
+        /// </summary>
+        private void LoopOnContactsFolder(MAPIFolder folder)
+        {
+            if (AvoidFolder(folder))
+            {
+                return;
+            }
+
+            foreach (object item in folder.Items)
+            {
+                ContactItem contactItem = item as ContactItem;
+                if (contactItem != null && AddSynchroContact(contactItem))
+                {
+                    contactsList[contactItem.EntryID] = contactItem;
+                    contactItem.BeforeDelete += contactItem_BeforeDelete;
+                }
+            }
+
+            Items items = folder.Items;
+            items.ItemChange += lItems_ItemChange;
+            itemsList.Add(items);
+
+            SynchroFolder synchroFolder = new SynchroFolder((Folder)folder);
+            synchroFolder.FolderHasBeenAdded += synchroFolder_FolderHasBeenAdded;
+            synchroFolder.FolderHasBeenDeleted += synchroFolder_FolderHasBeenDeleted;
+            synchroFolder.ContactHasBeenDeleted += synchroFolder_ContactHasBeenDeleted;
+            foldersList.Add(synchroFolder);
+
+            foreach (MAPIFolder subFolder in folder.Folders)
+            {
+                LoopOnContactsFolder(subFolder);
+            }
+        }
+
+        private void contactItem_BeforeDelete(object Item, ref bool Cancel)
+        {
+            ContactItem contactItem = Item as ContactItem;
+            if (contactItem != null)
+            {
+                contactItem.BeforeDelete -= contactItem_BeforeDelete;
+                contactsList.Remove(contactItem.EntryID);
+                RemoveSynchroContact(contactItem);
+            }
+        }
+
+        /// <summary>
         /// Event to synchronized new folders added after the first startup of Outlook
         /// </summary>
         /// <param name="folder"></param>

@@ -24,6 +24,14 @@ namespace OutlookAddIn2010
         public event FolderDeleted FolderHasBeenDeleted;
         public event FolderAdded FolderHasBeenAdded;
 
+        public SynchroFolder(Folder folder)
+        {
+            this.folder = folder;
+            folders = folder.Folders;
+            folders.FolderAdd += folders_FolderAdd;
+            folder.BeforeFolderMove += folder_BeforeFolderMove;
+        }
+
         /// <summary>
         /// If there are new folders
         /// </summary>

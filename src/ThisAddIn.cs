@@ -67,9 +67,60 @@ namespace OutlookAddIn2010
         public static UsersPool usersPool = new UsersPool();
         public static string serverDomainName = "web.chat-service.example";
         public static bool insertBubbleWithParticipants = true;
-        public static System.Windows.Forms.Form dialogBoxForm = null;
+        public static DialogBoxForm dialogBoxForm = null;
+        private static bool extensionsEnabled = true;
+        private static bool synchroOnly = false;
+        public static int IMessengerMode = -1;
+        public static bool connectionAsked = false;
+
+        /// <summary>
+        /// Liste des wrappers que l'on connaît et que l'on maintient à jour
+        /// </summary>
+        List<ExplorerWrapper> explorerWrappers;
+        List<EmailInspectorWrapper> emailInspectorWrappers;
+        List<ContactInspectorWrapper> contactInspectorWrappers;
+        List<CalendarInspectorWrapper> calendarInspectorWrappers;
+
+        /// <summary>
+        /// True when individual Skype4b.dll component is installed and running
+        /// </summary>
+        public static bool isS4BContext = false;
+
+        /// <summary>
+        /// True if scheduledMeetings have been checked once (so that calendar monitoring can be stopped)
+        /// </summary>
+        public static bool scheduledMeetingsAsked = false;
+
+        private const string LOG4NET_XML_FILE_NAME = "outlookExtensions-log.xml";
+        private const string DEFAULT_LANGUAGE = "en-us";
+        private const int CONNECTION_TIMER_PERIOD_MS = 5000;
+        private static Ribbon ribbon;
+        public static JavaProperties labels;
+        private static string languageUsed;
+        public static ToolboxAction Action;
+        private Outlook.Explorers explorers;
+        private Outlook.Inspectors inspectors;
 
         private object missing;
+
+        public enum ConnectionStatus
+        {
+            NeedConnection,
+            NotStarted,
+            Started,
+            Connected,
+            NotAllowed
+        }
+
+        public enum DeviceType
+        {
+            BusinessPhone,
+            HomePhone,
+            MobilePhone,
+            OtherPhone,
+            InternalPhone,
+            ByName
+        }
 
         [DebuggerNonUserCode()]
         [EditorBrowsable(EditorBrowsableState.Never)]
@@ -79,6 +130,112 @@ namespace OutlookAddIn2010
             missing = Type.Missing;
             Globals.Factory = factory;
         }
+
+        #region InitialisationAddIn
+        private void ThisAddIn_Startup(object sender, System.EventArgs e)
+        {
+            // Exception handlers are registered first, so errors during the rest of startup are
+            // logged.
+            RegisterToExceptionEvents();
+
+            // Logging is configured before the first log call that matters. Earlier calls would go
+            // to an unconfigured log4net.
+            InitLogs();
+
+            shutDown = false;
+
+            // Without an email account nothing else is initialised, and the extension stays
+            // inactive.
+            if (ToolboxOutlook.HasEmailAccount())
+            {
+                ToolboxOutlook.LogEmailAccountsUsed();
+                
+                //impacts automatic header when sending an email
+                userEmailAddress = ToolboxOutlook.GetEmailAddressOfCurrentUser();
+
+                // In synchronisation-only mode the version is logged but initExtension never runs,
+                // and the extensions stay disabled.
+                if (synchroOnly)
+                {
+                    outlookVersion = ToolboxOutlook.GetOutlookVersion();
+                    log.Warn("Outlook version=[" + outlookVersion + "] (if \"Outlook version=[0]\" means that this Outlook version is not supported)");
+                    // disconnection to to put everything in "start-stop" mode because : 
+                    // X  In synchro only mode, no notification or sip/call will never occur, so no "disconnection" will have to be done.
+                    extensionsEnabled = false;
+                }
+                else
+                {
+                    initExtension();
+
+                    // Invalidation after initExtension makes the ribbon ask again for states that
+                    // were read before initialisation.
+                    InvalidateAllRibbonGroups();
+                }
+
+            } 
+        }
+
+        /// <summary>
+        /// Sets up what the add-in reads once it runs: labels, settings, the connection data,
+        /// button states, the wrappers and the Outlook events, the link to Rainbow and its timer.
+        /// </summary>
+        private void initExtension()
+        {
+            InitLabels();
+            isExtendedSearch = ToolboxUtil.IsExtendedSearch();
+            searchGAL = ToolboxUtil.SearchGAL();
+            logPersonalInfo = ToolboxUtil.isPersonalInfoLog();
+            outlookVersion = ToolboxOutlook.GetOutlookVersion();
+            assemblyVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            foreach (Account account in Application.Session.Accounts)
+            {
+                currentAccount = account;
+                break;
+            }
+            ToolboxOutlook.BuildBadItemsStoreCache();
+
+            buttonsGlobalStatus = new ButtonsGlobalStatus();
+            buttonsStatus = new ButtonsStatus();
+            contextMenuBackgroundWorker = new BackgroundWorker { WorkerSupportsCancellation = true };
+
+            // Created on the Outlook thread, so that PostToOutlookThread can bring pipe callbacks back to it.
+            outlookDispatcher = new System.Windows.Forms.Control();
+            outlookDispatcher.CreateControl();
+
+            explorerWrappers = new List<ExplorerWrapper>();
+            emailInspectorWrappers = new List<EmailInspectorWrapper>();
+            contactInspectorWrappers = new List<ContactInspectorWrapper>();
+            calendarInspectorWrappers = new List<CalendarInspectorWrapper>();
+
+            Action = new ToolboxAction();
+            Action.ConnectionChanged += RainbowConnectionChanged;
+            Action.RainbowUserUpdated += RainbowUserUpdated;
+            Action.RainbowUserCreated += RainbowUserCreated;
+
+            explorers = Application.Explorers;
+            explorers.NewExplorer += Explorers_NewExplorer;
+            inspectors = Application.Inspectors;
+            inspectors.NewInspector += Inspectors_NewInspector;
+            Application.ContextMenuClose += Application_ContextMenuClose;
+            Application.OptionsPagesAdd += Application_OptionsPagesAdd;
+            Application.ItemContextMenuDisplay += Application_ItemContextMenuDisplay;
+
+            // NewExplorer and NewInspector are not raised for the windows open before the add-in started.
+            foreach (Explorer explorer in explorers)
+            {
+                Explorers_NewExplorer(explorer);
+            }
+            foreach (Inspector inspector in inspectors)
+            {
+                Inspectors_NewInspector(inspector);
+            }
+
+            dialogBoxForm = new DialogBoxForm();
+            connectionTimer = new System.Threading.Timer(CheckIfRainbowIsRunning, null, 0, CONNECTION_TIMER_PERIOD_MS);
+
+            initDone = true;
+        }
+        #endregion
 
         #region INTERN FUNCTIONS
 
@@ -322,6 +479,20 @@ namespace OutlookAddIn2010
             OptionPropertyPage personnelPage = new OptionPropertyPage();
             Pages.Add(personnelPage, labels.GetProperty("LblGrpALE"));
         }
+
+        private void Application_ItemContextMenuDisplay(Office.CommandBar CommandBar, Outlook.Selection Selection)
+        {
+            if (connectionStatus != ConnectionStatus.Connected)
+                return;
+
+            log.Debug("Application ItemContextMenuDisplay");
+
+            ManageItemContextMenuDisplay(Selection);
+        }
+
+        private void Application_ItemSend(object Item, ref bool Cancel)
+        {
+        }
         #endregion
 
         #region STATIC FUNCTIONS
@@ -390,6 +561,78 @@ namespace OutlookAddIn2010
             {
                 selection.ReleaseComObject();
             }
+        }
+
+        /// <summary>
+        /// Only calls availability depending on user status and outlook the outlook environment : type of call (user only in contacts)
+        /// </summary>
+        public static void ManageItemContextMenuDisplay(Outlook.Selection Selection)
+        {
+            log.Debug("ManageItemContextMenuDisplay");
+            // The voice message parameter is cleared for each new context menu, so a previous
+            // selection's value is never reused.
+            buttonsStatus.paramToPlayVoiceMessage = string.Empty;
+
+            //set all the contextMenu buttons with default status
+            bool connectButtonVisible = Globals.ThisAddIn.ConnectButtonVisible();
+
+            Status statusCall = buttonsStatus.contextMenuExplorerButtons["Call"];
+            Status statusCallMenu = buttonsStatus.contextMenuExplorerButtons["CallMenu"];
+            Status statusVideoCall = buttonsStatus.contextMenuExplorerButtons["VideoCall"];
+            Status statusSharing = buttonsStatus.contextMenuExplorerButtons["Sharing"];
+            Status statusIM = buttonsStatus.contextMenuExplorerButtons["Im"];
+            Status statusBubble= buttonsStatus.contextMenuExplorerButtons["Bubble"];
+
+            // Each button starts visible only when the connect button is hidden and the user's
+            // rights allow that feature, but always starts disabled. The background search enables
+            // buttons later for the selected item. These Status objects are the dictionary entries
+            // themselves, so changing them changes what the ribbon reads.
+            statusCall.isVisible = !connectButtonVisible && (userStatus.Call || userStatus.PabxCall);
+            statusCall.isEnabled = false;
+            statusCallMenu.isVisible = false;
+            statusCallMenu.isEnabled = false;
+            statusVideoCall.isVisible = !connectButtonVisible && userStatus.VideoCall;
+            statusVideoCall.isEnabled = false;
+            statusSharing.isVisible = !connectButtonVisible && userStatus.VideoCall;
+            statusSharing.isEnabled = false;
+            statusIM.isVisible = !connectButtonVisible  && userStatus.Im;
+            statusIM.isEnabled = false;
+            statusBubble.isVisible = !connectButtonVisible && userStatus.CreateBubble;
+            statusBubble.isEnabled = false;
+
+            //if Rainbow application is not connected stop here
+            if (connectionStatus != ConnectionStatus.Connected)
+            {
+                log.Debug("ManageItemContextMenuDisplay - not connected");
+                return;
+            }
+
+            //if it is a bad store stop here (Not handled by the addIn)
+            if (ToolboxOutlook.InBadItemsStore(Globals.ThisAddIn.Application.ActiveExplorer()))
+            {
+                log.Debug("In bad items store !");
+                return;
+            }
+            // if one object is selected
+            if (Selection != null &&  Selection.Count > 0)
+            {
+                if (Selection.Count == 1)
+                {
+                    // Outlook's Selection is a COM collection indexed from 1, not 0.
+                    if ((Selection[1] is Outlook.MailItem))
+                    {
+                        buttonsStatus.paramToPlayVoiceMessage = "";
+                    }
+
+                    FindContextMenuPhonesList(Selection[1]); // object Outlook
+                }
+                else
+                {
+                    // A null item stands for a multi-selection.
+                    ThisAddIn.FindContextMenuPhonesList(null); //type MULTI SELECTION
+                }
+            }
+
         }
 
         public void RainbowConnectionChanged(object o, System.EventArgs e)
@@ -1125,6 +1368,31 @@ namespace OutlookAddIn2010
         }
         #endregion // WRAPPER
 
+        private EmailInspectorWrapper FindEmailInspectorWrapperManagingRecord()
+        {
+            return null;
+        }
+
+        public void setCTPVisibilityOfEmailInspector(Microsoft.Office.Interop.Outlook.Inspector inspector, bool b)
+        {
+            try
+            {
+                if (FindEmailInspectorWrapper(inspector) != null)
+                {
+                    log.InfoFormat("setCTPVisibilityOfEmailInspector");
+                }
+            }
+            catch (Exception ex)
+            {
+
+                log.ErrorFormat("setCTPVisibilityOfEmailInspector - Global try/catch:\r\n{0}", ToolboxUtil.SerializeException(ex));
+            }
+        }
+
+        public void AttachWavFileURLToEmail(string sURL)
+        {
+        }
+
         #region LABELS
         private void InitLabels()
         {
@@ -1433,6 +1701,7 @@ namespace OutlookAddIn2010
             public Dictionary<string, Status> contextMenuContactCardButtons;
             public Dictionary<string, Status> contextMenuExplorerButtons;
             public Dictionary<string, Status> inpectorButtons;
+            public string paramToPlayVoiceMessage = string.Empty;
 
             public ButtonsStatus()
             {

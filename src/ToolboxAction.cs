@@ -203,7 +203,7 @@ namespace OutlookAddIn2010
             String connectionMessage = PipeMessage.GetConnectionMessage(
                 sessionID,
                 outlookVersionString,
-                ThisAddIn.currentAccount,
+                ThisAddIn.currentAccount?.SmtpAddress,
                 ThisAddIn.userEmailAddress,
                 ThisAddIn.assemblyVersion);
 
@@ -292,7 +292,7 @@ namespace OutlookAddIn2010
                         // CLOSING marks the app as not started before asking the pipe client to
                         // check and re-establish the pipe, so actions issued meanwhile are refused
                         // by PerformAction.
-                        pipeClient.CheckRainbowAndPipeConnection();
+                        pipeClient.CheckRainbowAndPipeConnection(null);
                         break;
                     }
                 case PipeMessage.UserStatus.IN_CONVERSATION_AUDIO:

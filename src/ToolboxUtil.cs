@@ -1010,6 +1010,7 @@ namespace OutlookAddIn2010
 
     public partial class ButtonsEnvironment
     {
+        private ThisAddIn.PhonesAndUserContext phonesAndUserContext;
         public Boolean CallButtonsOnly { get; set; }
         public String CallSubMenuName { get; set; }
         public String CallSubMenu2Name { get; set; }
