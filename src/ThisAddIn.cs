@@ -242,6 +242,8 @@ namespace OutlookAddIn2010
         private void ThisAddIn_Shutdown(object sender, EventArgs e)
         {
             log.Debug("[ThisAddIn_Shutdown]");
+            StopConnectionTimer();
+            DisconnectFromRainbow();
         }
 
         private void StopConnectionTimer()

@@ -946,9 +946,9 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class PropertyPages : IEnumerable
     {
-        internal readonly List<KeyValuePair<string, object>> List = new List<KeyValuePair<string, object>>();
-        public int Count { get { return List.Count; } }
-        public void Add(object Page, string Title) { List.Add(new KeyValuePair<string, object>(Title, Page)); }
-        public IEnumerator GetEnumerator() { return List.Select(p => p.Value).GetEnumerator(); }
+        public readonly List<KeyValuePair<string, object>> Pages = new List<KeyValuePair<string, object>>();
+        public int Count { get { return Pages.Count; } }
+        public void Add(object Page, string Title) { Pages.Add(new KeyValuePair<string, object>(Title, Page)); }
+        public IEnumerator GetEnumerator() { return Pages.Select(p => p.Value).GetEnumerator(); }
     }
 }
