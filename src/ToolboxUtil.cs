@@ -711,7 +711,7 @@ namespace OutlookAddIn2010
             ProcessStartInfo cmdsi;
             if (ToolboxUtil.FileExists(ToolboxUtil.GetRainbowFolderPath() + exeName))
             {
-                cmdsi = new ProcessStartInfo(exeName);
+                cmdsi = new ProcessStartInfo(ToolboxUtil.GetRainbowFolderPath() + exeName);
                 cmdsi.WorkingDirectory = ToolboxUtil.GetRainbowFolderPath();
             }
             else
