@@ -6,26 +6,58 @@ using Xunit;
 
 namespace OutlookAddIn2010.Tests
 {
-    /// <summary>Runs the mail-program stand-in with the add-in loaded, as its start command does, and returns what it printed.</summary>
-    internal static class HostSession
+    /// <summary>The mail-program stand-in with the add-in loaded, as its start command runs it; Output is what it printed.</summary>
+    internal sealed class HostSession : IDisposable
     {
-        public static string Run(params string[] commands)
+        private readonly TextWriter console = Console.Out;
+        private readonly StringWriter output = new StringWriter();
+        private readonly Host.MailHost host;
+
+        public HostSession()
         {
-            TextWriter console = Console.Out;
-            var output = new StringWriter();
             Console.SetOut(output);
+            // each start of the mail program is a new process, with the add-in's static state new
+            ThisAddIn.connectionStatus = ThisAddIn.ConnectionStatus.NeedConnection;
+            ThisAddIn.permissionsReceived = false;
+            ThisAddIn.withMediaPermissions = true;
+            ThisAddIn.userStatus = new UserStatus();
+            ThisAddIn.usersPool.Clear();
+            host = new Host.MailHost("Me", "me@corp.example", "16.0.0.0", 1033);
+            host.Load();
+        }
+
+        public string Output { get { return output.ToString(); } }
+
+        public HostSession Run(params string[] commands)
+        {
+            foreach (string command in commands) host.Run(command);
+            return this;
+        }
+
+        public void Dispose()
+        {
             try
             {
-                var host = new Host.MailHost("Me", "me@corp.example", "16.0.0.0", 1033);
-                host.Load();
-                foreach (string command in commands) host.Run(command);
                 host.Run("quit");
             }
             finally
             {
                 Console.SetOut(console);
             }
-            return output.ToString();
+        }
+
+        public static string RunAll(params string[] commands)
+        {
+            var session = new HostSession();
+            try
+            {
+                session.Run(commands);
+            }
+            finally
+            {
+                session.Dispose();
+            }
+            return session.Output;
         }
     }
 }

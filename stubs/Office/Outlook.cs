@@ -421,7 +421,7 @@ namespace Microsoft.Office.Interop.Outlook
 
         protected string G([CallerMemberName] string name = null)
         {
-            return Fields.TryGetValue(name, out object value) ? value as string ?? value?.ToString() : "";
+            return Fields.TryGetValue(name, out object value) ? value as string ?? value?.ToString() : null;
         }
 
         protected void S(object value, [CallerMemberName] string name = null)

@@ -1,0 +1,49 @@
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace OutlookAddIn2010.Tests
+{
+    public class CallTests
+    {
+        private const string Ann = "add contact FirstName=Ann; LastName=Lee; FullName=Ann Lee; Email1Address=ann@corp.example; BusinessTelephoneNumber=+33 1 23 45 67; MobileTelephoneNumber=+33 6 11 22 33";
+
+        [Fact]
+        public void CallMenuListsEachPhoneAndEachEntryCallsItsNumber()
+        {
+            using (var client = new ClientProcess())
+            {
+                string host = HostSession.RunAll("folder contacts", Ann, "add contact FullName=Bob Nobody", "wait 3", "select 1", "wait 1", "ribbon",
+                    "click ALEMenuTabContactsCall_btn1", "click ALEMenuTabContactsCall_btn2", "click ALEBtnTabContactsIM", "menu",
+                    "click ALECMMenuTabContactsCall_btn2", "card ann@corp.example", "click ALECCVideoCall", "select 2", "wait 1", "ribbon", "wait 1");
+                Thread.Sleep(500);
+                Assert.Contains("button ALEMenuTabContactsCall_btn1 \"Business (+331234567)\"", host);
+                Assert.Contains("button ALEMenuTabContactsCall_btn2 \"Mobile (+336112233)\"", host);
+                Assert.Contains("received action START_AUDIO param=+331234567\n", client.Output.Replace("\r", ""));
+                Assert.Contains("received action START_AUDIO param=+336112233\nreceived action START_IM param=ann@corp.example\nreceived action START_AUDIO param=+336112233\nreceived action START_WEB_RTC_VIDEO param=ann@corp.example\n", client.Output.Replace("\r", ""));
+                // a contact with no phone: no call entry
+                Assert.EndsWith("menu ALEBtnTabContactsCall_menu (hidden)", host.Substring(0, host.LastIndexOf("button ALEBtnTabContactsVideoCall")).TrimEnd());
+            }
+        }
+
+        [Fact]
+        public void UserUpdateFromTheClientRefreshesTheShownPersonsButtons()
+        {
+            string users = Path.GetTempFileName();
+            File.WriteAllText(users, "[]");
+            using (var client = new ClientProcess("--users", users, "--permissions", "\"START_AUDIO:true;START_IM:true;START_WEB_RTC_AUDIO:true;START_WEB_RTC_VIDEO:true;CREATE_BUBBLE:true;userRestriction:true;\""))
+            {
+                string host;
+                using (var session = new HostSession())
+                {
+                    session.Run("folder contacts", Ann, "wait 3", "select 1", "wait 1", "ribbon");
+                    client.Send("user {\"id\":\"u1\",\"loginEmail\":\"ann@corp.example\",\"status\":\"online\"}");
+                    host = session.Run("wait 4", "ribbon").Output;
+                }
+                int update = host.IndexOf("tab TabContacts", host.IndexOf("tab TabContacts") + 1);
+                Assert.Contains("button ALEBtnTabContactsVideoCall \"Video call\" (disabled)", host.Substring(0, update));
+                Assert.Contains("button ALEBtnTabContactsVideoCall \"Video call\" tip", host.Substring(update));
+            }
+        }
+    }
+}
