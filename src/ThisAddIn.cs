@@ -654,6 +654,7 @@ namespace OutlookAddIn2010
                     if (connectionStatus == ConnectionStatus.Connected)
                     {
                         toolboxAction.InitContactSynchronisation();
+                        ToolboxMeeting.MonitorCalendarFolder();
                     }
                     else
                     {

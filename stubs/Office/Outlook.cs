@@ -912,8 +912,16 @@ namespace Microsoft.Office.Interop.Outlook
         public int Count { get { return list.Count; } }
         internal Inspector Active { get; set; }
 
+        /// <summary>Shows the item: in its inspector when one is open, else in a new one.</summary>
         public Inspector Open(object item)
         {
+            Inspector open = list.Find(i => i.CurrentItem == item);
+            if (open != null)
+            {
+                Active = open;
+                open.Activate();
+                return open;
+            }
             var inspector = new Inspector(item);
             list.Add(inspector);
             NewInspector?.Invoke(inspector);

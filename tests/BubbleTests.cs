@@ -1,0 +1,54 @@
+using System.Threading;
+using Xunit;
+
+namespace OutlookAddIn2010.Tests
+{
+    public class BubbleTests
+    {
+        [Fact]
+        public void MailCreatesABubbleWithItsPeopleAndAMailWithoutSubjectSendsNothing()
+        {
+            using (var client = new ClientProcess())
+            {
+                string host;
+                using (var session = new HostSession())
+                {
+                    session.Answer("answer OK", "answer OK", "answer OK");
+                    host = session.Run("add mail Subject=Kickoff; SenderName=Ann; SenderEmailAddress=ann@corp.example; To=bob@corp.example, carl@corp.example",
+                        "add mail SenderName=Ann; SenderEmailAddress=ann@corp.example; To=bob@corp.example",
+                        "wait 3", "select 1", "wait 1", "ribbon", "click ALEBtnTabMailBubble", "wait 1", "select 2", "wait 1", "ribbon", "click ALEBtnTabMailBubble", "wait 1").Output;
+                }
+                Thread.Sleep(500);
+                Assert.Contains("dialog \"Rainbow\": The item has no subject", host);
+                Assert.Contains("received action CREATE_BUBBLE param= data={\"subject\":\"Kickoff\"", client.Output);
+                Assert.Contains("\"emails\":[\"bob@corp.example\",\"carl@corp.example\",\"ann@corp.example\"]", client.Output);
+                Assert.Equal(2, client.Output.Split(new[] { "received action CREATE_BUBBLE" }, System.StringSplitOptions.None).Length);
+            }
+        }
+
+        [Fact]
+        public void MeetingBubbleIsInsertedJoinedUpdatedAndDeletedButNotInThePast()
+        {
+            using (var client = new ClientProcess())
+            {
+                string host;
+                using (var session = new HostSession())
+                {
+                    session.Answer("answer Yes");
+                    host = session.Run("folder calendar",
+                        "add appointment Subject=Weekly; Start=2099-03-01 10:00; End=2099-03-01 11:00; MeetingStatus=Meeting; Attendees=bob@corp.example",
+                        "add appointment Subject=Old; Start=2001-03-01 10:00; End=2001-03-01 11:00; MeetingStatus=Meeting; Attendees=bob@corp.example",
+                        "wait 3", "open 2", "ribbon inspector", "close", "open 1", "ribbon inspector", "click ALEBtnTabAppointmentInsertBubble", "wait 2", "list",
+                        "ribbon inspector", "click ALEBtnTabAppointmentJoinBubble", "edit Subject=Weekly (moved)", "save", "wait 1", "delete 1", "wait 1").Output;
+                }
+                Thread.Sleep(500);
+                Assert.Contains("button ALEBtnTabAppointmentInsertBubble \"Insert a bubble\" (disabled) tip: You cannot insert a bubble: -the meeting must not take place in the past", host);
+                Assert.Contains("1: appointment \"Weekly\" 03/01/2099 10:00:00 - 03/01/2099 11:00:00 olMeeting body:  | Join the Rainbow bubble: https://chat.example/meeting/room1", host);
+                Assert.Contains("received action INSERT_BUBBLE param= data={\"subject\":\"Weekly\"", client.Output);
+                Assert.Contains("received action JOIN_BUBBLE param= data={\"subject\":\"\",\"timestampIdentifier\":\"\",\"url\":null,\"roomId\":\"room1\"", client.Output);
+                Assert.Contains("received action UPDATE_BUBBLE param= data={\"subject\":\"Weekly (moved)\"", client.Output);
+                Assert.Contains("received action DELETE_BUBBLE param= data={\"roomId\":\"room1\"", client.Output);
+            }
+        }
+    }
+}
