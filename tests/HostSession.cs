@@ -73,6 +73,26 @@ namespace OutlookAddIn2010.Tests
             }
         }
 
+        /// <summary>Runs the mail program as its own process (as its start command does) until the commands end.</summary>
+        public static string RunProcess(string storeFile, params string[] commands)
+        {
+            string exe = new Uri(typeof(Host.MailHost).Assembly.CodeBase).LocalPath;
+            var start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\" --address me@corp.example --store \"" + storeFile + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            using (var process = System.Diagnostics.Process.Start(start))
+            {
+                foreach (string command in commands) process.StandardInput.WriteLine(command);
+                process.StandardInput.Close();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
         public static string RunAll(params string[] commands)
         {
             var session = new HostSession();

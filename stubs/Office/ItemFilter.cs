@@ -1,6 +1,6 @@
 // Part of the Microsoft.Office.Interop.Outlook stand-in: evaluates the filters that Items.Restrict,
 // Items.Find and MAPIFolder.GetTable receive, in both forms the add-in writes: "[Field] = 'v'" (with And,
-// Or, and dates compared as dates) and "@SQL=\"schema\" = 'v'" (with LIKE and % wildcards).
+// Or, and dates compared as dates, to the minute) and "@SQL=\"schema\" = 'v'" (with LIKE and % wildcards).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -69,6 +69,12 @@ namespace Microsoft.Office.Interop.Outlook
             return item => Compare(item.ReadField(field), op, value);
         }
 
+        /// <summary>Dates are compared to the minute, as the filters write them.</summary>
+        private static DateTime ToMinute(DateTime date)
+        {
+            return new DateTime(date.Year, date.Month, date.Day, date.Hour, date.Minute, 0, date.Kind);
+        }
+
         private static bool Compare(object actual, string op, string value)
         {
             if (op == "LIKE")
@@ -78,7 +84,7 @@ namespace Microsoft.Office.Interop.Outlook
             }
             int cmp;
             if (actual is DateTime date)
-                cmp = date.CompareTo(DateTime.Parse(value, CultureInfo.CurrentCulture));
+                cmp = ToMinute(date).CompareTo(ToMinute(DateTime.Parse(value, CultureInfo.CurrentCulture)));
             else
                 cmp = string.Compare(Convert.ToString(actual ?? ""), value, StringComparison.OrdinalIgnoreCase);
             switch (op)

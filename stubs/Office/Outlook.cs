@@ -372,6 +372,7 @@ namespace Microsoft.Office.Interop.Outlook
         private readonly byte[] data;
         public Attachment(string displayName, byte[] data) { DisplayName = displayName; this.data = data; }
         public string DisplayName { get; }
+        public byte[] Data { get { return data; } }
         public PropertyAccessor PropertyAccessor
         {
             get { return new PropertyAccessor(s => s == "http://schemas.microsoft.com/mapi/proptag/0x37010102" ? (object)data : PropertyAccessor.Missing(s)); }
@@ -393,6 +394,13 @@ namespace Microsoft.Office.Interop.Outlook
         private static int lastId;
         internal readonly Dictionary<string, object> Fields = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
+        internal static void Reserve(string entryID)
+        {
+            int id = Convert.ToInt32(entryID.Substring(8), 16);
+            int seen;
+            while ((seen = lastId) < id && System.Threading.Interlocked.CompareExchange(ref lastId, id, seen) != seen) { }
+        }
+
         protected OutlookItem(string messageClass)
         {
             EntryID = "00000000" + System.Threading.Interlocked.Increment(ref lastId).ToString("X8");
@@ -400,6 +408,9 @@ namespace Microsoft.Office.Interop.Outlook
             Fields["CreationTime"] = DateTime.Now;
             Fields["LastModificationTime"] = DateTime.Now;
         }
+
+        /// <summary>The item's fields by name, for the host to keep the store between runs.</summary>
+        public IDictionary<string, object> State { get { return Fields; } }
 
         public event ItemEvents_10_PropertyChangeEventHandler PropertyChange;
         public event ItemEvents_10_WriteEventHandler Write;
@@ -477,7 +488,8 @@ namespace Microsoft.Office.Interop.Outlook
             }
         }
 
-        public byte[] EntryIDBinary { get { return System.Text.Encoding.ASCII.GetBytes(EntryID); } }
+        /// <summary>The entry id as the binary it is written from (the id is its hexadecimal text).</summary>
+        public byte[] EntryIDBinary { get { return Enumerable.Range(0, EntryID.Length / 2).Select(i => Convert.ToByte(EntryID.Substring(2 * i, 2), 16)).ToArray(); } }
 
         public void Save()
         {
@@ -642,6 +654,14 @@ namespace Microsoft.Office.Interop.Outlook
         }
 
         public IEnumerator GetEnumerator() { return List.ToList().GetEnumerator(); }
+
+        /// <summary>Puts back an item kept from an earlier run, as it was: no event, same entry id.</summary>
+        public void Restore(OutlookItem item)
+        {
+            item.Folder = folder;
+            List.Add(item);
+            OutlookItem.Reserve(item.EntryID);
+        }
 
         internal void Changed(OutlookItem item)
         {
