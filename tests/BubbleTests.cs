@@ -5,19 +5,22 @@ namespace OutlookAddIn2010.Tests
 {
     public class BubbleTests
     {
+        private static string Store()
+        {
+            string store = System.IO.Path.GetTempFileName();
+            System.IO.File.Delete(store);
+            return store;
+        }
+
         [Fact]
         public void MailCreatesABubbleWithItsPeopleAndAMailWithoutSubjectSendsNothing()
         {
             using (var client = new ClientProcess())
             {
-                string host;
-                using (var session = new HostSession())
-                {
-                    session.Answer("answer OK", "answer OK", "answer OK");
-                    host = session.Run("add mail Subject=Kickoff; SenderName=Ann; SenderEmailAddress=ann@corp.example; To=bob@corp.example, carl@corp.example",
-                        "add mail SenderName=Ann; SenderEmailAddress=ann@corp.example; To=bob@corp.example",
-                        "wait 3", "select 1", "wait 1", "ribbon", "click ALEBtnTabMailBubble", "wait 1", "select 2", "wait 1", "ribbon", "click ALEBtnTabMailBubble", "wait 1").Output;
-                }
+                string host = HostSession.RunProcess(Store(), "add mail Subject=Kickoff; SenderName=Ann; SenderEmailAddress=ann@corp.example; To=bob@corp.example, carl@corp.example",
+                    "add mail SenderName=Ann; SenderEmailAddress=ann@corp.example; To=bob@corp.example",
+                    "wait 3", "select 1", "wait 1", "ribbon", "click ALEBtnTabMailBubble", "answer OK", "wait 1", "select 2", "wait 1", "ribbon",
+                    "click ALEBtnTabMailBubble", "answer OK", "answer OK", "wait 1");
                 Thread.Sleep(500);
                 Assert.Contains("dialog \"Rainbow\": The item has no subject", host);
                 Assert.Contains("received action CREATE_BUBBLE param= data={\"subject\":\"Kickoff\"", client.Output);
@@ -31,16 +34,11 @@ namespace OutlookAddIn2010.Tests
         {
             using (var client = new ClientProcess())
             {
-                string host;
-                using (var session = new HostSession())
-                {
-                    session.Answer("answer Yes");
-                    host = session.Run("folder calendar",
-                        "add appointment Subject=Weekly; Start=2099-03-01 10:00; End=2099-03-01 11:00; MeetingStatus=Meeting; Attendees=bob@corp.example",
-                        "add appointment Subject=Old; Start=2001-03-01 10:00; End=2001-03-01 11:00; MeetingStatus=Meeting; Attendees=bob@corp.example",
-                        "wait 3", "open 2", "ribbon inspector", "close", "open 1", "ribbon inspector", "click ALEBtnTabAppointmentInsertBubble", "wait 2", "list",
-                        "ribbon inspector", "click ALEBtnTabAppointmentJoinBubble", "edit Subject=Weekly (moved)", "save", "wait 1", "delete 1", "wait 1").Output;
-                }
+                string host = HostSession.RunProcess(Store(), "folder calendar",
+                    "add appointment Subject=Weekly; Start=2099-03-01 10:00; End=2099-03-01 11:00; MeetingStatus=Meeting; Attendees=bob@corp.example",
+                    "add appointment Subject=Old; Start=2001-03-01 10:00; End=2001-03-01 11:00; MeetingStatus=Meeting; Attendees=bob@corp.example",
+                    "wait 3", "open 2", "ribbon inspector", "close", "open 1", "ribbon inspector", "click ALEBtnTabAppointmentInsertBubble", "wait 2", "list",
+                    "ribbon inspector", "click ALEBtnTabAppointmentJoinBubble", "edit Subject=Weekly (moved)", "save", "wait 1", "delete 1", "answer Yes", "wait 1");
                 Thread.Sleep(500);
                 Assert.Contains("button ALEBtnTabAppointmentInsertBubble \"Insert a bubble\" (disabled) tip: You cannot insert a bubble: -the meeting must not take place in the past", host);
                 Assert.Contains("1: appointment \"Weekly\" 03/01/2099 10:00:00 - 03/01/2099 11:00:00 olMeeting body:  | Join the Rainbow bubble: https://chat.example/meeting/room1", host);

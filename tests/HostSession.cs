@@ -12,10 +12,6 @@ namespace OutlookAddIn2010.Tests
         private readonly TextWriter console = Console.Out;
         private readonly StringWriter output = new StringWriter();
         private readonly Host.MailHost host;
-        private readonly System.Windows.Forms.Control ui = new System.Windows.Forms.Control();
-        private readonly System.Collections.Concurrent.ConcurrentQueue<string> answers = new System.Collections.Concurrent.ConcurrentQueue<string>();
-        private readonly System.Threading.Thread dialogs;
-        private volatile bool done;
 
         public HostSession()
         {
@@ -28,28 +24,6 @@ namespace OutlookAddIn2010.Tests
             ThisAddIn.usersPool.Clear();
             host = new Host.MailHost("Me", "me@corp.example", "16.0.0.0", 1033);
             host.Load();
-            ui.CreateControl();
-            // The user at the screen: answers each modal dialog the add-in opens with the next queued answer.
-            dialogs = new System.Threading.Thread(() =>
-            {
-                while (!done)
-                {
-                    System.Threading.Thread.Sleep(200);
-                    string dialog = done ? null : (string)ui.Invoke((Func<string>)Host.MailHost.DescribeDialog);
-                    if (dialog == null) continue;
-                    Console.WriteLine(dialog);
-                    answers.TryDequeue(out string answer);
-                    ui.Invoke((Action)(() => Host.MailHost.AnswerDialog(answer)));
-                }
-            }) { IsBackground = true };
-            dialogs.Start();
-        }
-
-        /// <summary>Answers for the dialogs to come, in order ("answer Yes", "tick Activate full logs").</summary>
-        public HostSession Answer(params string[] lines)
-        {
-            foreach (string line in lines) answers.Enqueue(line);
-            return this;
         }
 
         public string Output { get { return output.ToString(); } }
@@ -65,7 +39,6 @@ namespace OutlookAddIn2010.Tests
             try
             {
                 host.Run("quit");
-                done = true;
             }
             finally
             {
