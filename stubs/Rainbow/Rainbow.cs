@@ -219,28 +219,19 @@ namespace Rainbow
                 case "CREATE_BUBBLE":
                 {
                     JObject request = JObject.Parse(data);
-                    bool allowed = createdBubbles < settings.MaxBubbles;
-                    if (allowed) createdBubbles++;
-                    request["returnCode"] = allowed ? 0 : 1;
-                    request["createdBubbles"] = createdBubbles;
-                    request["maxBubbles"] = settings.MaxBubbles;
-                    SendResult(allowed ? "CREATE_BUBBLE_SUCCESS" : "CREATE_BUBBLE_ERROR", request);
+                    SendResult(CountBubble(request) ? "CREATE_BUBBLE_SUCCESS" : "CREATE_BUBBLE_ERROR", request);
                     break;
                 }
                 case "INSERT_BUBBLE":
                 {
                     JObject request = JObject.Parse(data);
-                    bool allowed = createdBubbles < settings.MaxBubbles;
+                    bool allowed = CountBubble(request);
                     if (allowed)
                     {
-                        createdBubbles++;
                         string room = "room" + Interlocked.Increment(ref lastRoom);
                         request["roomId"] = room;
                         request["url"] = "https://" + settings.DomainName + "/meeting/" + room;
                     }
-                    request["returnCode"] = allowed ? 0 : 1;
-                    request["createdBubbles"] = createdBubbles;
-                    request["maxBubbles"] = settings.MaxBubbles;
                     SendResult(allowed ? "INSERT_BUBBLE_URL" : "INSERT_BUBBLE_ERROR", request);
                     break;
                 }
@@ -259,6 +250,17 @@ namespace Rainbow
                     break;
                 }
             }
+        }
+
+        /// <summary>A new bubble counts against the maximum; the result says whether it could be made.</summary>
+        private bool CountBubble(JObject request)
+        {
+            bool allowed = createdBubbles < settings.MaxBubbles;
+            if (allowed) createdBubbles++;
+            request["returnCode"] = allowed ? 0 : 1;
+            request["createdBubbles"] = createdBubbles;
+            request["maxBubbles"] = settings.MaxBubbles;
+            return allowed;
         }
 
         private void SendUsers()
