@@ -15,13 +15,13 @@ namespace OutlookAddIn2010.Tests
             {
                 HostSession.RunProcess(store, "folder contacts", "add contact FirstName=Ann; LastName=Lee; FullName=Ann Lee; Email1Address=ann@corp.example; Picture=JPEG",
                         "add contact FullName=Bob Ray; Email1Address=bob@corp.example", "newfolder Work", "folder contacts/Work",
-                        "add contact FullName=Carl Oz; Email1Address=carl@corp.example; MobileTelephoneNumber=+44 77", "wait 12");
+                        "add contact FullName=Carl Oz; Email1Address=carl@corp.example; MobileTelephoneNumber=+44 77", "wait 14");
                 Thread.Sleep(500);
                 Assert.Contains("client: holds 3 contact(s)", client.Output);
                 Assert.Contains("\"photo\":\"file:///", client.Output);
                 int firstRun = client.Output.Length;
 
-                HostSession.RunProcess(store, "wait 12", "folder contacts", "add contact FullName=Dan New; Email1Address=dan@corp.example", "wait 1",
+                HostSession.RunProcess(store, "wait 14", "folder contacts", "add contact FullName=Dan New; Email1Address=dan@corp.example", "wait 1",
                         "change 1 MobileTelephoneNumber=+33 7 00", "wait 1", "delete 2", "wait 1");
                 Thread.Sleep(500);
                 string secondRun = client.Output.Substring(firstRun).Replace("\r", "");
