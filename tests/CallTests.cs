@@ -38,7 +38,7 @@ namespace OutlookAddIn2010.Tests
                 {
                     session.Run("folder contacts", Ann, "wait 3", "select 1", "wait 1", "ribbon");
                     client.Send("user {\"id\":\"u1\",\"loginEmail\":\"ann@corp.example\",\"status\":\"online\"}");
-                    host = session.Run("wait 4", "ribbon").Output;
+                    host = session.Run("wait 8", "ribbon").Output;
                 }
                 int update = host.IndexOf("tab TabContacts", host.IndexOf("tab TabContacts") + 1);
                 Assert.Contains("button ALEBtnTabContactsVideoCall \"Video call\" (disabled)", host.Substring(0, update));

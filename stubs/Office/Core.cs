@@ -30,7 +30,6 @@ namespace Microsoft.Office.Core
     {
         string Id { get; }
         object Context { get; }
-        string Tag { get; }
     }
 
     public interface IMsoContactCard

@@ -49,7 +49,6 @@ namespace Microsoft.Office.Interop.Outlook
     public delegate void ItemsEvents_ItemChangeEventHandler(object Item);
     public delegate void ItemsEvents_ItemRemoveEventHandler();
     public delegate void FoldersEvents_FolderAddEventHandler(MAPIFolder Folder);
-    public delegate void FoldersEvents_FolderRemoveEventHandler();
     public delegate void MAPIFolderEvents_12_BeforeFolderMoveEventHandler(MAPIFolder MoveTo, ref bool Cancel);
     public delegate void MAPIFolderEvents_12_BeforeItemMoveEventHandler(object Item, MAPIFolder MoveTo, ref bool Cancel);
     public delegate void ApplicationEvents_11_ContextMenuCloseEventHandler(OlContextMenu ContextMenu);
@@ -758,7 +757,6 @@ namespace Microsoft.Office.Interop.Outlook
         internal Folders(Folder owner) { this.owner = owner; }
 
         public event FoldersEvents_FolderAddEventHandler FolderAdd;
-        public event FoldersEvents_FolderRemoveEventHandler FolderRemove;
 
         public int Count { get { return List.Count; } }
         public MAPIFolder this[object Index] { get { return Index is int i ? List[i - 1] : List.Find(f => f.Name == (string)Index); } }
@@ -776,7 +774,7 @@ namespace Microsoft.Office.Interop.Outlook
 
         internal void Remove(Folder folder)
         {
-            if (List.Remove(folder)) FolderRemove?.Invoke();
+            List.Remove(folder);
         }
 
         public IEnumerator GetEnumerator() { return List.ToList().GetEnumerator(); }
@@ -915,12 +913,6 @@ namespace Microsoft.Office.Interop.Outlook
         event InspectorEvents_10_CloseEventHandler InspectorEvents_10_Event.Close { add { close += value; } remove { close -= value; } }
 
         public void Activate() { activate?.Invoke(); }
-        public void RaiseDeactivate() { Deactivate?.Invoke(); }
-
-        public void SetPage(string name)
-        {
-            PageChange?.Invoke(ref name);
-        }
 
         public void Close(object SaveMode = null) { close?.Invoke(); }
     }
