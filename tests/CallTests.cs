@@ -13,7 +13,7 @@ namespace OutlookAddIn2010.Tests
         {
             using (var client = new ClientProcess())
             {
-                string host = HostSession.RunAll("folder contacts", Ann, "add contact FullName=Bob Nobody", "wait 3", "select 1", "wait 1", "ribbon",
+                string host = HostSession.RunProcess(null, "folder contacts", Ann, "add contact FullName=Bob Nobody", "wait 3", "select 1", "wait 1", "ribbon",
                     "click ALEMenuTabContactsCall_btn1", "click ALEMenuTabContactsCall_btn2", "click ALEBtnTabContactsIM", "menu",
                     "click ALECMMenuTabContactsCall_btn2", "card ann@corp.example", "click ALECCVideoCall", "select 2", "wait 1", "ribbon", "wait 1");
                 Thread.Sleep(500);
@@ -36,9 +36,10 @@ namespace OutlookAddIn2010.Tests
                 string host;
                 using (var session = new HostSession())
                 {
-                    session.Run("folder contacts", Ann, "wait 3", "select 1", "wait 1", "ribbon");
+                    session.Run("folder contacts", Ann, "wait 3", "select 1", "wait 1", "ribbon").WaitFor("launcher ALEGroupTabContactsLauncher");
                     client.Send("user {\"id\":\"u1\",\"loginEmail\":\"ann@corp.example\",\"status\":\"online\"}");
-                    host = session.Run("wait 8", "ribbon").Output;
+                    session.Run("wait 8", "ribbon").Dispose();
+                    host = session.Output;
                 }
                 int update = host.IndexOf("tab TabContacts", host.IndexOf("tab TabContacts") + 1);
                 Assert.Contains("button ALEBtnTabContactsVideoCall \"Video call\" (disabled)", host.Substring(0, update));

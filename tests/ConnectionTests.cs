@@ -10,7 +10,7 @@ namespace OutlookAddIn2010.Tests
         {
             using (var client = new ClientProcess("--permissions", "\"START_AUDIO:true;START_IM:true;START_WEB_RTC_AUDIO:true;START_WEB_RTC_VIDEO:false;CREATE_BUBBLE:true;\""))
             {
-                string host = HostSession.RunAll("wait 7", "ribbon");
+                string host = HostSession.RunProcess(null, "wait 7", "ribbon");
                 Thread.Sleep(500);
                 Assert.Contains("received connection: client=OUTLOOK 2016 account=me@corp.example email=me@corp.example", client.Output);
                 Assert.Contains("button ALEBtnTabMailConnect (hidden)", host);

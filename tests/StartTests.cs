@@ -7,7 +7,7 @@ namespace OutlookAddIn2010.Tests
         [Fact]
         public void StartedAddInShowsTheConnectButtonAndWrapsAnOpenedContact()
         {
-            string output = HostSession.RunAll("ribbon", "folder contacts", "add contact FullName=Ann Lee; Email1Address=ann@corp.example",
+            string output = HostSession.RunProcess(null, "ribbon", "folder contacts", "add contact FullName=Ann Lee; Email1Address=ann@corp.example",
                 "open 1", "ribbon inspector", "close");
             Assert.DoesNotContain("is not a public method", output);
             Assert.Contains("group ALEGroupTabMail \"Rainbow\"", output);
