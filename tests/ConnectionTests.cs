@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.Threading;
 using Xunit;
 
@@ -16,6 +18,28 @@ namespace OutlookAddIn2010.Tests
                 Assert.Contains("button ALEBtnTabMailConnect (hidden)", host);
                 Assert.Contains("button ALEBtnTabMailIM \"Chat\"", host);
                 Assert.Contains("button ALEBtnTabMailVideoCall (hidden)", host);
+            }
+        }
+
+        [Fact]
+        public void ConnectStartsTheRegisteredClientAndTheMailProgramKeepsItsTypedCommands()
+        {
+            string client = new Uri(typeof(Rainbow.Program).Assembly.CodeBase).LocalPath;
+            Process.Start(new ProcessStartInfo("mono", "\"" + client + "\" --register") { UseShellExecute = false }).WaitForExit();
+            var host = new HostSession();
+            try
+            {
+                host.Run("ribbon", "click ALEBtnTabMailConnect").WaitFor("received connection");
+                Assert.Contains("received connection: client=OUTLOOK 2016 account=me@corp.example", host.Output);
+                // Typed one at a time once the client runs, as a user types them.
+                for (int i = 1; i <= 4; i++) host.Run("newfolder F" + i).WaitFor("folder F" + i + " added");
+                Assert.Contains("folder F4 added", host.Output);
+                Assert.DoesNotContain("commands: status NAME", host.Output);
+            }
+            finally
+            {
+                foreach (Process p in Process.GetProcessesByName("Rainbow")) p.Kill();
+                host.Dispose();
             }
         }
     }

@@ -52,9 +52,12 @@ namespace Rainbow
             }
             var client = new Client(Settings.FromArgs(args));
             new Thread(client.Serve) { IsBackground = true }.Start();
-            string line;
-            while ((line = Console.In.ReadLine()) != null && line.Trim() != "quit")
-                client.Command(line.Trim());
+            // A client that the mail program starts (its Connect button) reads no terminal, as the real
+            // one: what is typed there is the mail program's.
+            string line = null;
+            if (Environment.GetEnvironmentVariable("STARTED_BY_MAIL_PROGRAM") == null)
+                while ((line = Console.In.ReadLine()) != null && line.Trim() != "quit")
+                    client.Command(line.Trim());
             // Without a terminal the client keeps running until it is stopped.
             if (line == null) Thread.Sleep(Timeout.Infinite);
             return 0;
