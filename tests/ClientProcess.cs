@@ -12,15 +12,7 @@ namespace OutlookAddIn2010.Tests
 
         public ClientProcess(params string[] args)
         {
-            var start = new ProcessStartInfo("mono", "\"" + new Uri(typeof(Rainbow.Program).Assembly.CodeBase).LocalPath + "\" " + string.Join(" ", args))
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            };
-            process = Process.Start(start);
-            process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
-            process.BeginOutputReadLine();
+            process = HostSession.StartMono(typeof(Rainbow.Program), string.Join(" ", args), output);
             for (int i = 0; i < 100 && !Output.Contains("waiting for the add-in"); i++) System.Threading.Thread.Sleep(100);
             if (!Output.Contains("waiting for the add-in")) throw new InvalidOperationException("the client did not start: " + Output);
         }

@@ -1,5 +1,5 @@
-using System;
 using System.Diagnostics;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -24,8 +24,7 @@ namespace OutlookAddIn2010.Tests
         [Fact]
         public void ConnectStartsTheRegisteredClientAndTheMailProgramKeepsItsTypedCommands()
         {
-            string client = new Uri(typeof(Rainbow.Program).Assembly.CodeBase).LocalPath;
-            Process.Start(new ProcessStartInfo("mono", "\"" + client + "\" --register") { UseShellExecute = false }).WaitForExit();
+            HostSession.StartMono(typeof(Rainbow.Program), "--register", new StringBuilder()).WaitForExit();
             var host = new HostSession();
             try
             {

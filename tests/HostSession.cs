@@ -18,16 +18,22 @@ namespace OutlookAddIn2010.Tests
 
         public HostSession(string storeFile = null)
         {
-            string exe = new Uri(typeof(Host.MailHost).Assembly.CodeBase).LocalPath;
-            var start = new ProcessStartInfo("mono", "\"" + exe + "\" --address me@corp.example" + (storeFile == null ? "" : " --store \"" + storeFile + "\""))
+            process = StartMono(typeof(Host.MailHost), "--address me@corp.example" + (storeFile == null ? "" : " --store \"" + storeFile + "\""), output);
+        }
+
+        /// <summary>Runs the program that holds the type under mono; what it prints goes to output.</summary>
+        public static Process StartMono(Type program, string args, StringBuilder output)
+        {
+            var start = new ProcessStartInfo("mono", "\"" + new Uri(program.Assembly.CodeBase).LocalPath + "\" " + args)
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true
             };
-            process = Process.Start(start);
+            Process process = Process.Start(start);
             process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
+            return process;
         }
 
         public string Output { get { lock (output) return output.ToString(); } }
