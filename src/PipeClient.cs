@@ -51,6 +51,10 @@ namespace OutlookAddIn2010
         private Int32 _bufferLength = 2048;
         private Byte[] _byteBuffer;
         /// <summary>
+        /// Keeps the bytes of a character split between two reads until the next read completes it.
+        /// </summary>
+        private readonly Decoder _utf8Decoder = Encoding.UTF8.GetDecoder();
+        /// <summary>
         /// Text received but not yet forming a complete message.
         /// </summary>
         private String _messageBuffer;
@@ -389,9 +393,11 @@ namespace OutlookAddIn2010
                 if (bytesRead > 0)
                 {
                     log.DebugFormat("[PipeReadCallback] bytesRead:[{0}] messageBuffer was:[{1}]", bytesRead, LogMessage(_messageBuffer));
-                    // Bytes are decoded per read, so a multi-byte UTF-8 character split across two
-                    // reads is decoded from two halves rather than as one character.
-                    String message = _messageBuffer + Encoding.UTF8.GetString(_byteBuffer, 0, bytesRead);
+                    // A multi-byte UTF-8 character split across two reads is decoded whole once its
+                    // last bytes arrive.
+                    Char[] chars = new Char[_utf8Decoder.GetCharCount(_byteBuffer, 0, bytesRead)];
+                    _utf8Decoder.GetChars(_byteBuffer, 0, bytesRead, chars, 0);
+                    String message = _messageBuffer + new String(chars);
                     PipeMessage.ActionType action = PipeMessage.ActionType.ACTION_UNKNOWN;
                     String param = "";
                     Boolean isConnectedToServer = false;
@@ -728,10 +734,10 @@ namespace OutlookAddIn2010
             {
                 if (userId != lastUserUpdated)
                 {
-                    // On a new id the event is raised with the id held so far, then the new id is
-                    // held until the next different id or the timer; the first call therefore
-                    // raises with an empty id.
-                    UserUpdated.Invoke(this, new IdEventArgs(lastUserUpdated));
+                    // On a new id the event is raised with the id held so far, if any, then the new
+                    // id is held until the next different id or the timer.
+                    if (!String.IsNullOrEmpty(lastUserUpdated))
+                        UserUpdated.Invoke(this, new IdEventArgs(lastUserUpdated));
                     lastUserUpdated = userId;
                 }
 

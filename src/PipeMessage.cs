@@ -345,9 +345,9 @@ namespace OutlookAddIn2010
 			domainRestriction = Convert.ToBoolean(restrictionStr);
 
 			// Domains list restriction
-			var domainListStr = GetValueOfPermissionToken(param, "domainsList", "[]");
+			var domainListStr = GetValueOfPermissionToken(param, "domainsList", "");
 			// The list is the bracketed value split on ';', with duplicates and empty parts
-			// removed.
+			// removed; a missing key gives an empty list.
 			domainsList = new List<string>(domainListStr.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries)).Distinct().ToList();
 
 			// User restriction
@@ -485,7 +485,7 @@ namespace OutlookAddIn2010
 					separator = "]";
 				}
 
-				int endPosition = msg.IndexOf(separator, startPosition + separator.Length);
+				int endPosition = msg.IndexOf(separator, startPosition);
 				if (endPosition > 0)
 				{
 					result = msg.Substring(startPosition, endPosition - startPosition);

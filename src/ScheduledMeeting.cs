@@ -96,20 +96,18 @@ namespace OutlookAddIn2010
                 log.DebugFormat("Invalid ScheduledMeeting - jid is empty");
                 return false;
             }            
-            // Assumes conference and details are non-null. A payload missing either section throws
-            // NullReferenceException here or below instead of returning false.
-            if (string.IsNullOrEmpty(conference.confEndpointId))
+            // A missing conference or details section, or a missing array, counts as empty.
+            if (string.IsNullOrEmpty(conference?.confEndpointId))
             {
                 log.DebugFormat("Invalid ScheduledMeeting - conference.confEndpointId is empty");
                 return false;
             }
-            // A null passCodes or phoneNumbers array also throws rather than counting as empty.
-            if (details.passCodes.Count() == 0)
+            if ((details?.passCodes?.Count() ?? 0) == 0)
             {
                 log.DebugFormat("Invalid ScheduledMeeting - details.passCodes is empty");
                 return false;
             }
-            if (details.phoneNumbers.Count() == 0)
+            if ((details.phoneNumbers?.Count() ?? 0) == 0)
             {
                 log.DebugFormat("Invalid ScheduledMeeting - details.phoneNumbers is empty");
                 return false;
@@ -126,7 +124,7 @@ namespace OutlookAddIn2010
             // false and IsPersonalMeeting returns false until new identifiers are assigned.
             this.jid = "";
             this.link = "";
-            // conference is checked for null here, unlike in IsValid and ToLogString.
+            // conference is checked for null here and in IsValid, unlike in ToLogString.
             if(conference!=null)
                 this.conference.confEndpointId = "";
         }

@@ -338,19 +338,21 @@ namespace OutlookAddIn2010
     private void RemoveEmailsBasedOnUserDetails(UserDetails userDetails)
     {
       // Remove emails from the list
-      RemoveEmailFromList(userDetails.LoginEmail);
-      RemoveEmailFromList(userDetails.EmailPro);
-      RemoveEmailFromList(userDetails.EmailPerso);
+      RemoveEmailFromList(userDetails.LoginEmail, userDetails.Id);
+      RemoveEmailFromList(userDetails.EmailPro, userDetails.Id);
+      RemoveEmailFromList(userDetails.EmailPerso, userDetails.Id);
     }
 
-    private void RemoveEmailFromList(string email)
+    private void RemoveEmailFromList(string email, string id)
     {
       if (!string.IsNullOrEmpty(email))
       {
         email = email.ToLower();
-        // Removes the address whatever user it maps to, so replacing one user can drop an address
-        // that another user still lists.
-        usersEmailList.Remove(email);
+        // Removes the address only while it maps to this user, so an address that another user
+        // added first stays his.
+        string mappedId;
+        if (usersEmailList.TryGetValue(email, out mappedId) && mappedId == id)
+          usersEmailList.Remove(email);
       }
     }
   }//End class UsersPool

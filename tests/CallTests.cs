@@ -46,5 +46,32 @@ namespace OutlookAddIn2010.Tests
                 Assert.Contains("button ALEBtnTabContactsVideoCall \"Video call\" tip", host.Substring(update));
             }
         }
+
+        [Fact]
+        public void AUsersListLongerThanOneReadKeepsTheAccentedAddressThatTheReadCuts()
+        {
+            string before = "<message><event type=\"USERS_LIST\" param=\"\"/>", zoe = "{\"id\":\"z\",\"status\":\"online\",\"phonePro\":\"+33 1 23 45 67\",\"loginEmail\":\"zo";
+            var users = new System.Text.StringBuilder("[");
+            for (int i = 1; before.Length + users.Length < 1900; i++) users.Append("{\"id\":\"u" + i + "\",\"loginEmail\":\"colleague" + i + "@corp.example\"},");
+            // the last colleague's name is as long as it takes for the add-in's first 2048-byte read to end inside the é
+            string last = "{\"id\":\"u0\",\"displayName\":\"\"},";
+            users.Append(last.Insert(last.Length - 3, new string('a', 2047 - before.Length - users.Length - last.Length - zoe.Length)));
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, users + zoe + "\u00e9@corp.example\"}]");
+            using (var client = new ClientProcess("--users", file, "--permissions", "\"START_AUDIO:true;CREATE_BUBBLE:false;domainRestriction:false;\""))
+            {
+                string host;
+                using (var session = new HostSession())
+                {
+                    session.Run("folder contacts", "add contact FullName=Zo\u00e9 Roy; Email1Address=zo\u00e9@corp.example", "wait 4", "list").WaitFor("1: contact");
+                    // the add-in asks for the users list, alone on the pipe, once users are restricted
+                    client.Send("permissions START_AUDIO:true;CREATE_BUBBLE:true;domainRestriction:false;userRestriction:true;");
+                    session.Run("wait 1", "select 1", "wait 1", "ribbon").Dispose();
+                    host = session.Output;
+                }
+                // the pool knows her by her address, so her phone number can be called
+                Assert.Contains("button ALEBtnTabContactsCall \"Phone call   \" tip", host);
+            }
+        }
     }
 }

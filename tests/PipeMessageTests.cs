@@ -79,6 +79,17 @@ namespace OutlookAddIn2010.Tests
             Assert.False(withMedia);
             Assert.False(domainRestriction);
             Assert.True(userRestriction);
+
+            // an empty field is empty, not the text after it
+            Assert.Equal("", PipeMessage.GetValueOfPermissionToken("domainRestriction:;userRestriction:true;", "domainRestriction", "true"));
+        }
+
+        [Fact]
+        public void AMeetingWithoutItsSectionsIsInvalid()
+        {
+            Assert.False(JsonExtensions.FromJson<ScheduledMeeting>("{\"jid\":\"j1\"}").IsValid());
+            Assert.False(JsonExtensions.FromJson<ScheduledMeeting>("{\"jid\":\"j1\",\"conference\":{\"confEndpointId\":\"c1\"}}").IsValid());
+            Assert.False(JsonExtensions.FromJson<ScheduledMeeting>("{\"jid\":\"j1\",\"conference\":{\"confEndpointId\":\"c1\"},\"details\":{\"passCodes\":[{}]}}").IsValid());
         }
 
         [Fact]
