@@ -119,6 +119,7 @@ namespace OutlookAddIn2010
             if (!ToolboxUtil.CreateFolder(outlookPhotoFolder))
             {
                 log.ErrorFormat("[InitSynchronization] - Impossible to create / use this folder [{0}] - Synchronization of contacts is not possible !", outlookPhotoFolder);
+                synchronizationInProgress = false;
                 return;
             }
 
@@ -262,7 +263,7 @@ namespace OutlookAddIn2010
             SetLastSyncDateToRegistry(DateTime.Now);
 
             var timeTaken = DateTime.Now - synchroStartTime;
-            log.DebugFormat("[NbOfOLContactsInRainbowDBUpdated] synchronized [{0}] contacts in [{1}] seconds", nbSyncContacts, timeTaken.Seconds);
+            log.DebugFormat("[NbOfOLContactsInRainbowDBUpdated] synchronized [{0}] contacts in [{1}] seconds", nbSyncContacts, (int)timeTaken.TotalSeconds);
         }
 
         /// <summary>
@@ -758,6 +759,9 @@ namespace OutlookAddIn2010
 
             synchronizationInProgress = false;
             synchronized = false;
+            // A synchronization still waiting for its start does not start after the stop.
+            timer?.Dispose();
+            timer = null;
 
             if (synchroContactToAdd != null)
             {
@@ -1349,6 +1353,7 @@ namespace OutlookAddIn2010
                                         catch (Exception e)
                                         {
                                             log.WarnFormat("[SaveOutlookContactPicture2] Global exception to save bytes in image - Exception:\r\n{0}", ToolboxUtil.SerializeException(e));
+                                            uri = null;
                                         }
 
                                         ComExtensions.ReleaseComObject<Attachment>(attachment);
@@ -1455,6 +1460,7 @@ namespace OutlookAddIn2010
                                     catch (Exception e)
                                     {
                                         log.WarnFormat("[SaveOutlookContactPicture] Global exception to save bytes in image - Exception:\r\n{0}", ToolboxUtil.SerializeException(e));
+                                        uri = null;
                                     }
 
                                     ComExtensions.ReleaseComObject<Attachment>(attachment);

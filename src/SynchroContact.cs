@@ -114,7 +114,7 @@ namespace OutlookAddIn2010
                 return;
             }
 
-            log.DebugFormat("InitSynchronization - START - synchroFolderName:[{0}]", synchroFolderName);
+            log.DebugFormat("InitSynchronization - START - synchroFolderName:[{0}]", synchroFldName);
 
             synchronizationInProgres = true;
 
@@ -141,6 +141,7 @@ namespace OutlookAddIn2010
             if (!ToolboxUtil.CreateFolder(outlookPhotoFolder))
             {
                 log.ErrorFormat("InitSynchronization - Impossible to create / use this folder [{0}] - Synchronization of contacts is not possible !", outlookPhotoFolder);
+                synchronizationInProgres = false;
                 return;
             }
 
@@ -569,9 +570,9 @@ namespace OutlookAddIn2010
                                 string photoFileName = null;
                                 try
                                 {
-                                    // The URI is set before the write is attempted. If the write
-                                    // throws, the path is still returned even though no file may
-                                    // exist.
+                                    // The URI is set before the write is attempted and cleared
+                                    // if the write throws, so no path to a missing file is
+                                    // returned.
                                     uriPhotoFilePath = getOutlookContactPicturePath(contactOutlook.EntryID);
                                     photoFileName = uriPhotoFilePath.LocalPath;
                                     log.DebugFormat("photo filefullname:[{0}]", photoFileName);
@@ -587,6 +588,7 @@ namespace OutlookAddIn2010
                                 catch (System.Exception ex)
                                 {
                                     log.WarnFormat("GLOBAL Exception in SaveOutlookContactPicture to save bytes in image - source:[{0}] - message:[{1}] - string:[{2}]", ex.Source, ex.Message, ex.ToString());
+                                    uriPhotoFilePath = null;
                                 }
                                 Marshal.ReleaseComObject(_attachment);
                                 break;

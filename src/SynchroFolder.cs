@@ -46,14 +46,14 @@ namespace OutlookAddIn2010
         // If this folder or it's children will be deleted or move to deleted folder - fires the ContactHasBeenDeleted event for every search results
         private void folder_BeforeFolderMove(MAPIFolder MoveTo, ref Boolean Cancel)
         {
-            // Deleted Items is recognised by display name, compared without regard to case.
-            string _nameDeletedItems = Globals.ThisAddIn.Application.GetNamespace("MAPI").GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderDeletedItems).Name;
+            // Deleted Items is recognised by its entry ID, so another folder of the same name is not.
+            MAPIFolder _deletedItems = Globals.ThisAddIn.Application.GetNamespace("MAPI").GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderDeletedItems);
             string _nameMoveTo = (MoveTo != null) ? MoveTo.Name : null;
 
-            log.DebugFormat("nameMoveTo=[{0}] - nameDeletedItems=[{1}]", _nameMoveTo, _nameDeletedItems);
+            log.DebugFormat("nameMoveTo=[{0}] - nameDeletedItems=[{1}]", _nameMoveTo, _deletedItems.Name);
 
             // A null target is treated as a permanent delete, the same as moving to Deleted Items.
-            if ((MoveTo == null) || _nameMoveTo.Equals(_nameDeletedItems, StringComparison.InvariantCultureIgnoreCase))
+            if ((MoveTo == null) || MoveTo.EntryID == _deletedItems.EntryID)
             {
                 log.DebugFormat("folder_BeforeFolderMove - Folder is currently deleted or move to deleted items");
                 // Contacts are reported first. The folder-deleted handler detaches this object's
