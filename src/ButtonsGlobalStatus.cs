@@ -111,12 +111,12 @@ namespace OutlookAddIn2010
                 }
                 else
                 {
-                    status.isVisible = nbPhones <= 1;
+                    status.isVisible = isVisible && nbPhones <= 1;
                     status.isEnabled = nbPhones == 1 && IsEnabled(ButtonName.CALL);
                     log.DebugFormat("[SetButtonsStatus] Call - isVisible=[{0}] - isEnabled=[{1}] - cmContext=[{2}]", status.isVisible, status.isEnabled, cmContext);
 
                     status = buttonsStatus["CallMenu"];
-                    status.isVisible = nbPhones > 1;
+                    status.isVisible = isVisible && nbPhones > 1;
                     status.isEnabled = nbPhones > 1 && IsEnabled(ButtonName.CALL);
                     log.DebugFormat("[SetButtonsStatus] CallMenu - isVisible=[{0}] - isEnabled=[{1}] - cmContext=[{2}]", status.isVisible, status.isEnabled, cmContext);
 

@@ -1141,7 +1141,7 @@ namespace OutlookAddIn2010
             {
                 if (log4netConfig != null)
                 {
-                    using (FileStream fileStream = new FileStream(log4netConfig, FileMode.Open))
+                    using (FileStream fileStream = new FileStream(log4netConfig, FileMode.Open, FileAccess.Read))
                     {
                         doc.Load(fileStream);
                         log.DebugFormat("[ReadLog4NetConf] doc = [{0}]", doc.ToString());

@@ -239,16 +239,15 @@ namespace OutlookAddIn2010
 					TopMostMessageBox.Show(String.Format(ThisAddIn.labels.GetProperty("LblMaxBubblesSoonReached"), insertBubbleInfo.createdBubbles, insertBubbleInfo.maxBubbles), "Rainbow", MessageBoxIcon.Exclamation, MessageBoxButtons.OK);
 				}
 				
-				inspector = Globals.ThisAddIn.Application.ActiveInspector();
-				appointmentItem = (AppointmentItem)inspector.CurrentItem;
+				appointmentItem = FindPendingAppointment(insertBubbleInfo.timestampIdentifier, ref inspector);
 				if (appointmentItem != null)
 				{
 					userProperties = appointmentItem.UserProperties;
 					userProperty = userProperties["rainbowBubbleUrl"];
 
-					// The callback works on whatever item is in the active inspector when it runs.
-					// The marker check makes sure the URL is written only to the appointment that
-					// started this request.
+					// The appointment is the one that holds this request's marker, whether its
+					// window is active, in the background or closed, so the URL is written only
+					// to the appointment that started this request.
 					if ((userProperty != null && userProperty.Value == insertBubbleInfo.timestampIdentifier))
 					{
 						userProperty.Value = insertBubbleInfo.url;
@@ -293,8 +292,7 @@ namespace OutlookAddIn2010
 			UserProperty userProperty = null;
 			try
 			{
-				inspector = Globals.ThisAddIn.Application.ActiveInspector();
-				appointmentItem = (AppointmentItem)inspector.CurrentItem;
+				appointmentItem = FindPendingAppointment(insertBubbleInfo.timestampIdentifier, ref inspector);
 				
 				if (appointmentItem != null)
 				{
@@ -307,7 +305,9 @@ namespace OutlookAddIn2010
 					if ((userProperty != null && userProperty.Value == insertBubbleInfo.timestampIdentifier))
 					{
 						//remove pending userdata
-						userProperties["rainbowBubbleUrl"].Delete();
+						userProperty.Delete();
+						// An appointment whose window is closed keeps the change only once saved.
+						if (inspector == null) appointmentItem.Save();
 						log.Debug("[InsertBubbleError] deleted user property rainbowBubbleUrl");
 					}
                     else
@@ -361,9 +361,10 @@ namespace OutlookAddIn2010
 				//check if we need to set the default subject to the rainbow bubble
 				String subject = appointmentItem.Subject;
 
-				// This matches the default subject label followed by bracketed text. A subject
-				// that was generated earlier is therefore regenerated when the start time changes.
-				Regex regex = new Regex(ThisAddIn.labels.GetProperty("LblDefaultBubbleSubject") + " \\[.*\\]");
+				// This matches a whole subject made of the default subject label followed by
+				// bracketed text. A subject that was generated earlier is therefore regenerated when
+				// the start time changes.
+				Regex regex = new Regex("^" + Regex.Escape(ThisAddIn.labels.GetProperty("LblDefaultBubbleSubject")) + " \\[.*\\]$");
 				if (String.IsNullOrEmpty(subject) || regex.IsMatch(subject))
                 {
 					String originalSubject = appointmentItem.Subject;
@@ -661,6 +662,37 @@ namespace OutlookAddIn2010
 		}
 
 		#region Rainbow Bubble Helper
+
+		/// <summary>
+		/// The appointment that holds the pending marker: in its window, active or not, else in the
+		/// default calendar once its window is closed; null when no appointment holds it.
+		/// inspector is set to the window it was found in.
+		/// </summary>
+		private static AppointmentItem FindPendingAppointment(String pendingIdentifier, ref Inspector inspector)
+		{
+			String noRoomId = null;
+			foreach (Inspector open in Globals.ThisAddIn.Application.Inspectors)
+			{
+				AppointmentItem item = open.CurrentItem as AppointmentItem;
+				if (item != null && GetRainbowBubbleUrl(item, ref noRoomId) == pendingIdentifier)
+				{
+					inspector = open;
+					return item;
+				}
+				ComExtensions.ReleaseComObject(item);
+				ComExtensions.ReleaseComObject(open);
+			}
+			MAPIFolder calendar = null;
+			try
+			{
+				calendar = Globals.ThisAddIn.Application.Session.GetDefaultFolder(OlDefaultFolders.olFolderCalendar);
+				return calendar.Items.Find("[rainbowBubbleUrl] = '" + pendingIdentifier + "'") as AppointmentItem;
+			}
+			finally
+			{
+				ComExtensions.ReleaseComObject(calendar);
+			}
+		}
 
 		private static String GetRainbowBubbleUrl(AppointmentItem appointmentItem, ref String roomId)
 		{

@@ -123,10 +123,10 @@ namespace OutlookAddIn2010
                     context.ContactCardContext = true;
                     if (ci != null)
                     {
-                        // When a contact is found its Email1Address replaces the address worked
-                        // out from the card.
+                        // When a contact is found its Email1Address, if it has one, replaces the
+                        // address worked out from the card.
                         pList = GetPhoneslistFromContact(ci, null);
-                        emailAddress = GetSMTPEmailAddress(ci.Email1Address);
+                        emailAddress = GetSMTPEmailAddress(ci.Email1Address) ?? emailAddress;
                         imAddress = ci.IMAddress;
                     }
                 }
@@ -289,8 +289,8 @@ namespace OutlookAddIn2010
                             else
                             {
                                 // Mail in sent, deleted, drafts or outbox folders gets an empty
-                                // phone list and no SMTP address; this empty result is still
-                                // cached under the sender ID.
+                                // phone list and no SMTP address; this empty result is not
+                                // cached, so the sender's mail elsewhere is still looked up.
                                 if (!InBadItemsStore(mailItem))
                                 {
                                     log.Debug("[FindPhonesAndUserContextBackgroundWorker_DoWork] - MailItem");
@@ -326,6 +326,7 @@ namespace OutlookAddIn2010
                                 {
                                     log.Debug("[FindPhonesAndUserContextBackgroundWorker_DoWork] [3] - we are in bad store");
                                     phoneList = new List<ThisAddIn.Phone>();
+                                    entryID = null;
                                 }
                             }
                         }
@@ -632,7 +633,8 @@ namespace OutlookAddIn2010
                     globalContext.ImAddress = imAddress;
 
                     // entryID stays null when the argument is an unsupported type or the item
-                    // threw before its ID was read; such results are not cached.
+                    // threw before its ID was read, and is null for a mail in a bad store; such
+                    // results are not cached.
                     if (entryID != null)
                     {
                         //  we don't let the cache growing too much
@@ -1635,7 +1637,8 @@ namespace OutlookAddIn2010
                     // take PR_EMS_AB_PROXY_ADDRESSES
                     try
                     {
-                        string[] proxyAddresses = accessor.GetProperty(PR_EMS_AB_PROXY_ADDRESSES) as string[];
+                        // A string[] online, an object[] of strings in cached mode.
+                        object[] proxyAddresses = accessor.GetProperty(PR_EMS_AB_PROXY_ADDRESSES) as object[];
                         foreach (string s in proxyAddresses)
                         {
                             // The check is a substring test, so an entry holding "SMTP:" anywhere
@@ -1761,9 +1764,8 @@ namespace OutlookAddIn2010
                 return smtpAddress;
             }
 
-            // This overload returns null for an empty input, so IndexOf below would throw when
-            // SenderEmailAddress is empty.
-            smtpAddress = GetSMTPEmailAddress(emailAddress);
+            // This overload returns null for an empty input, which counts as no address.
+            smtpAddress = GetSMTPEmailAddress(emailAddress) ?? "";
             if (smtpAddress.IndexOf("@") != -1)
             {
                 log.DebugFormat("[GetSMTPEmailAddress(MailItem)] - USING RECIPIENT - smtpAddress=[{0}]", ToolboxUtil.LogEmail(smtpAddress));
@@ -1887,7 +1889,7 @@ namespace OutlookAddIn2010
             }
 
             // because we don't succeed using MAPI, we fallback on the "basic" method
-            smtpAddress = GetSMTPEmailAddress(emailAddress);
+            smtpAddress = GetSMTPEmailAddress(emailAddress) ?? "";
             if (smtpAddress.IndexOf("@") != -1)
             {
                 log.DebugFormat("[GetSMTPEmailAddress(MeetingItem)] - USING RECIPIENT - smtpAddress=[{0}]", ToolboxUtil.LogEmail(smtpAddress));
@@ -2143,7 +2145,8 @@ namespace OutlookAddIn2010
                         }
                         finally
                         {
-                            contactItem_tmp.ReleaseComObject();
+                            // Contacts handed back in the list stay alive for the caller.
+                            if (!contactItem_l.Contains(contactItem_tmp)) contactItem_tmp.ReleaseComObject();
                         }
                     }
                 }
@@ -2488,6 +2491,7 @@ namespace OutlookAddIn2010
                     break;
                 }
             }
+            sResult?.Dispose();
             return contactItem;
         }
 
@@ -2672,11 +2676,12 @@ namespace OutlookAddIn2010
                                 results = search.FindAll();
                                 // Every domain in the forest is searched, but only the first
                                 // non-empty collection is returned; later domains are still
-                                // queried but their results are dropped.
+                                // queried but their results are disposed.
                                 if (results.Count > 0 && firstResults == null)
                                 {
                                     firstResults = results;
                                 }
+                                else results.Dispose();
 
                                 search.Dispose();
                             }

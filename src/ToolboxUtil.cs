@@ -311,8 +311,6 @@ namespace OutlookAddIn2010
                     {
                         Rvalue = value.ToString();
 
-                        tmpKey.Close();
-
                         if (Rvalue != null)
                         {
                             log.Info($"{kind} Registry key [{keyName}] in [{subKeyName}] = [{Rvalue}]");
@@ -323,6 +321,7 @@ namespace OutlookAddIn2010
                 {
                     log.Warn($"{kind} Registry key [{keyName}] in [{subKeyName}] cannot be read.");
                 }
+                tmpKey.Close();
             }
             else
             {
@@ -520,9 +519,9 @@ namespace OutlookAddIn2010
                 try
                 {
                     StackTrace trace = new StackTrace(exception, true);
-                    string filename = trace.GetFrame(trace.FrameCount - 1).GetFileName();
-                    int linenum = trace.GetFrame(trace.FrameCount - 1).GetFileLineNumber();
-                    string methodname = trace.GetFrame(trace.FrameCount - 1).GetMethod().Name;
+                    string filename = trace.GetFrame(0).GetFileName();
+                    int linenum = trace.GetFrame(0).GetFileLineNumber();
+                    string methodname = trace.GetFrame(0).GetMethod().Name;
                     exceptionLogText += String.Format("StackStrace: Error in [{0}] - Method name:[{1}] - Line:[{2}]", filename, methodname, linenum);
                 }
                 catch
@@ -833,6 +832,7 @@ namespace OutlookAddIn2010
             {
                 log.ErrorFormat("[DownloadFile] - Global try/catch:\r\n{0}", ToolboxUtil.SerializeException(e));
             }
+            dwlClient.Dispose();
 
             if (!downloaded & retry)
             {

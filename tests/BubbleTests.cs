@@ -48,5 +48,20 @@ namespace OutlookAddIn2010.Tests
                 Assert.Contains("received action DELETE_BUBBLE param= data={\"roomId\":\"room1\"", client.Output);
             }
         }
+
+        [Fact]
+        public void ABubbleGetsItsLinkWhenItsWindowIsLeftOrClosedBeforeTheAnswer()
+        {
+            using (var client = new ClientProcess())
+            {
+                string host = HostSession.RunProcess(Store(), "folder calendar",
+                    "add appointment Subject=Review; Start=2099-04-01 10:00; End=2099-04-01 11:00; MeetingStatus=Meeting; Attendees=bob@corp.example",
+                    "add appointment Subject=Retro; Start=2099-04-02 10:00; End=2099-04-02 11:00; MeetingStatus=Meeting; Attendees=bob@corp.example",
+                    "wait 3", "open 1", "ribbon inspector", "click ALEBtnTabAppointmentInsertBubble", "open 2", "wait 2", "close",
+                    "ribbon inspector", "click ALEBtnTabAppointmentInsertBubble", "close", "wait 2", "list");
+                Assert.Contains("\"Review\" 04/01/2099 10:00:00 - 04/01/2099 11:00:00 olMeeting body:  | Join the Rainbow bubble: https://chat.example/meeting/room1", host);
+                Assert.Contains("\"Retro\" 04/02/2099 10:00:00 - 04/02/2099 11:00:00 olMeeting body:  | Join the Rainbow bubble: https://chat.example/meeting/room2", host);
+            }
+        }
     }
 }

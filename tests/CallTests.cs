@@ -27,6 +27,19 @@ namespace OutlookAddIn2010.Tests
         }
 
         [Fact]
+        public void ASendersMailInTheInboxListsTheirPhonesAfterTheirMailWasShownInDeletedItems()
+        {
+            using (var client = new ClientProcess())
+            {
+                string host = HostSession.RunProcess(null, "folder contacts", Ann, "folder mail",
+                    "add mail Subject=Old; SenderName=Ann Lee; SenderEmailAddress=ann@corp.example; To=me@corp.example",
+                    "add mail Subject=New; SenderName=Ann Lee; SenderEmailAddress=ann@corp.example; To=me@corp.example",
+                    "delete 1", "wait 3", "folder deleted", "select 1", "menu", "wait 1", "folder mail", "select 1", "wait 1", "ribbon");
+                Assert.Contains("button ALEMenuTabMailCall_btn1 \"Business (+331234567)\"", host.Substring(host.LastIndexOf("folder ")));
+            }
+        }
+
+        [Fact]
         public void UserUpdateFromTheClientRefreshesTheShownPersonsButtons()
         {
             string users = Path.GetTempFileName();

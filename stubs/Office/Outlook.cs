@@ -453,7 +453,8 @@ namespace Microsoft.Office.Interop.Outlook
         {
             var property = GetType().GetProperty(name);
             if (property != null && property.Name != "Parent") return property.GetValue(this);
-            return Fields.TryGetValue(name, out object value) ? value : null;
+            // A name that is no field of the item is a user-defined one, as searches read it.
+            return Fields.TryGetValue(name, out object value) ? value : UserProperties[name]?.Value;
         }
 
         protected virtual object ReadSchema(string schema)
