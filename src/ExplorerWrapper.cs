@@ -317,6 +317,14 @@ namespace OutlookAddIn2010
         {
             log.Debug("findExplorerPhonesList");
 
+            // The worker is replaced and started on the Outlook thread only, so two callbacks never
+            // swap it at once, and its completion runs on that thread too.
+            if (ThisAddIn.outlookDispatcher != null && ThisAddIn.outlookDispatcher.InvokeRequired
+                && ThisAddIn.PostToOutlookThread(() => FindExplorerPhonesList(item)))
+            {
+                return;
+            }
+
             if (explorerBackgroundWorker.IsBusy)
             {
                 // Cancellation only flags the old worker; its completion reports Cancelled and is
